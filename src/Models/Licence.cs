@@ -326,7 +326,7 @@ public static class BandLookup
     private const int TagSize = 16;
 
     /// <summary>PBKDF2-SHA256 of the code: the lookup id (hex) and the sealing key.</summary>
-    public static (string, byte[]) Derive(string code)
+    public static (string Lookup, byte[] SealKey) Derive(string code)
     {
         // 64 bytes from 100,000 rounds. The salt is fixed, so the same code always gives the same
         // lookup, which is what lets peers find each other.
@@ -336,7 +336,7 @@ public static class BandLookup
         return (Convert.ToHexString(derived, 0, 32).ToLowerInvariant(), derived[32..]);
     }
 
-    public static string Key(string code) => Derive(code).Item1;
+    public static string Key(string code) => Derive(code).Lookup;
 
     /// <summary>host:port, AES-GCM sealed under the lookup - nonce, ciphertext and tag, base64.</summary>
     public static string Seal(byte[] sealKey, string lookup, string host, int port)
